@@ -1,0 +1,19 @@
+// Adds to Lib.Harmony the two calls that the plugin makes in the form of the loader's Harmony; both
+// hand on to Lib.Harmony.
+using System;
+
+namespace HarmonyLib
+{
+    public static class HarmonyExtensions
+    {
+        public static void PatchAll(this Harmony harmony, Type type)
+        {
+            harmony.CreateClassProcessor(type).Patch();
+        }
+
+        public static void UnpatchSelf(this Harmony harmony)
+        {
+            harmony.UnpatchAll(harmony.Id);
+        }
+    }
+}
