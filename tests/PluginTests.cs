@@ -199,8 +199,11 @@ namespace LegendaryLoot.Tests
         [Fact]
         public void TierWithNoEligibleItemWarnsAndKeepsVanillaLoot()
         {
-            Execute("run", "key F1", "key F2");
+            Execute("run", "shop");
+            string[] originals = Offers();
+            Execute("key F1", "key F2");
             Assert.Contains("No eligible items in this rarity. Vanilla loot will be preserved.", Execute("click Void Boss"));
+            Assert.Equal(originals, Offers());
             Assert.Equal(new string[] { "Pebble" }, Drops("chest Pebble"));
         }
 
