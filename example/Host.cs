@@ -174,9 +174,7 @@ namespace LegendaryLoot.Example
                 return;
 
             int before = Pickups().Length;
-            GenericPickupController.CreatePickupInfo info = new GenericPickupController.CreatePickupInfo();
-            info.pickup = new UniquePickup(pickup);
-            PickupDropletController.CreatePickupDroplet(info, new Vector3(), new Vector3());
+            PickupDropletController.Drop(new UniquePickup(pickup));
             PrintDrops(before);
         }
 

@@ -265,7 +265,10 @@ namespace RoR2
             new GameObject().AddComponent<GenericPickupController>().pickup = pickupInfo.pickup;
         }
 
-        internal static void Drop(UniquePickup pickup)
+        /// <summary>
+        /// Drops a droplet of the pickup at the origin, as chests, shops and monsters do.
+        /// </summary>
+        public static void Drop(UniquePickup pickup)
         {
             GenericPickupController.CreatePickupInfo info = new GenericPickupController.CreatePickupInfo();
             info.pickup = pickup;
