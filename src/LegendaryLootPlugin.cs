@@ -89,10 +89,10 @@ namespace LegendaryLoot
         /// Per-tier cache. poolSources holds the run list the cache was built from and poolSizes
         /// holds its count, with -1 meaning not yet built.
         /// </summary>
-        private static readonly FieldInfo[] cachedFields = new FieldInfo[9];
-        private static readonly List<PickupIndex>[] cachedPools = new List<PickupIndex>[9];
-        private static readonly object[] poolSources = new object[9];
-        private static readonly int[] poolSizes = new int[9];
+        private static readonly FieldInfo[] cachedFields = new FieldInfo[tierNames.Length];
+        private static readonly List<PickupIndex>[] cachedPools = new List<PickupIndex>[tierNames.Length];
+        private static readonly object[] poolSources = new object[tierNames.Length];
+        private static readonly int[] poolSizes = new int[tierNames.Length];
 
         private bool menuOpen;
         private Rect windowRect = new Rect(40f, 100f, 490f, 535f);
@@ -342,7 +342,7 @@ namespace LegendaryLoot
             debugLogging = Config.Bind("Performance", "DebugLogging", false, "Log individual loot conversions.");
 
             // Clamped to 0..8 because the saved value indexes the nine-entry tier arrays.
-            selectedTier = Mathf.Clamp(savedRarity.Value, 0, 8);
+            selectedTier = Mathf.Clamp(savedRarity.Value, 0, tierNames.Length - 1);
             lootEnabled = false;
             patchReady = false;
 
@@ -363,7 +363,7 @@ namespace LegendaryLoot
 
                 // A missing pool field is only logged. GetCachedPool then returns null for that
                 // tier, and selecting it leaves loot unchanged.
-                for (int i = 0; i < 9; i++)
+                for (int i = 0; i < tierNames.Length; i++)
                 {
                     cachedFields[i] = AccessTools.Field(typeof(RoR2.Run), poolFields[i]);
                     if (cachedFields[i] == null)
@@ -452,7 +452,7 @@ namespace LegendaryLoot
 
         private static void InvalidatePools()
         {
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < tierNames.Length; i++)
             {
                 cachedPools[i] = null;
                 poolSources[i] = null;
@@ -759,7 +759,7 @@ namespace LegendaryLoot
         /// </summary>
         private static List<PickupIndex> GetCachedPool(int tier)
         {
-            if (Run.instance == null || tier < 0 || tier >= 9)
+            if (Run.instance == null || tier < 0 || tier >= tierNames.Length)
                 return null;
 
             FieldInfo field = cachedFields[tier];
