@@ -771,7 +771,7 @@ namespace LegendaryLoot
             // The cache stays valid only while the run still holds the same list instance with the
             // same count. A list that is replaced or resized forces a rebuild, and Update also
             // clears the cache every five seconds.
-            if (cachedPools[tier] != null && poolSources[tier] == (object)source && poolSizes[tier] == source.Count)
+            if (cachedPools[tier] != null && poolSources[tier] == source && poolSizes[tier] == source.Count)
                 return cachedPools[tier];
 
             List<PickupIndex> eligible = new List<PickupIndex>(source.Count);
