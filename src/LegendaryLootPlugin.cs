@@ -816,6 +816,7 @@ namespace LegendaryLoot
 
             return true;
         }
+
         /// <summary>
         /// Rerolls a normal-tier pickup into the selected tier. It returns false and leaves pickup
         /// untouched when nothing qualifies. The terminal, when given, adds its banned-tag filter.
@@ -1327,7 +1328,7 @@ namespace LegendaryLoot
             instance = null;
         }
 
-                private void InitializeModernUI()
+        private void InitializeModernUI()
         {
             if (modernUIInitialized)
                 return;
@@ -1877,4 +1878,6 @@ namespace LegendaryLoot
             }
 
             GUI.backgroundColor = previousBackground;
-        }}}
+        }
+    }
+}
