@@ -411,14 +411,11 @@ namespace UnityEngine
         public GUIStyle box = new GUIStyle();
     }
 
+    /// <summary>
+    /// Sizes are not laid out, so an option holds nothing.
+    /// </summary>
     public class GUILayoutOption
     {
-        public readonly float value;
-
-        internal GUILayoutOption(float value)
-        {
-            this.value = value;
-        }
     }
 
     /// <summary>
@@ -591,17 +588,17 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width)
         {
-            return new GUILayoutOption(width);
+            return new GUILayoutOption();
         }
 
         public static GUILayoutOption Height(float height)
         {
-            return new GUILayoutOption(height);
+            return new GUILayoutOption();
         }
 
         public static GUILayoutOption ExpandWidth(bool expand)
         {
-            return new GUILayoutOption(expand ? 1f : 0f);
+            return new GUILayoutOption();
         }
     }
 
